@@ -78,8 +78,10 @@ namespace BDEPatch
 
         private static void unscheduleBDEPatch()
         {
-            RegistryKey registry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true);
-            registry.DeleteValue("BDEPatch", false);
+            using (RegistryKey registry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+            {
+                registry.DeleteValue("BDEPatch", false);
+            }
             
         }
 
