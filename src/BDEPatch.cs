@@ -78,7 +78,7 @@ namespace BDEPatch
 
         private static void unscheduleBDEPatch()
         {
-            using (RegistryKey registry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+            using (RegistryKey registry = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
             {
                 registry.DeleteValue("BDEPatch", false);
             }
@@ -106,7 +106,7 @@ namespace BDEPatch
         private static void setFullUsersPermission(String path)
         {
             SecurityIdentifier usersSID = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            FileSystemAccessRule write = new System.Security.AccessControl.FileSystemAccessRule(
+            FileSystemAccessRule write = new FileSystemAccessRule(
                 identity: usersSID,
                 fileSystemRights: FileSystemRights.FullControl,
                 inheritanceFlags: InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
