@@ -43,7 +43,7 @@ namespace BDEPatch
                 BDETool.setNetDir(path);
                 BDETool.setSharedMemLocation();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 MessageBox.Show(null,
                             "There is a problem patching BDE. Try reinstalling iMett Galileo",
@@ -63,7 +63,7 @@ namespace BDEPatch
                     setFullUsersPermission(path);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
 
