@@ -106,7 +106,7 @@ namespace BDEPatch
         private static void setFullUsersPermission(String path)
         {
             SecurityIdentifier usersSID = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            FileSystemAccessRule write = new FileSystemAccessRule(
+            FileSystemAccessRule fullControl = new FileSystemAccessRule(
                 identity: usersSID,
                 fileSystemRights: FileSystemRights.FullControl,
                 inheritanceFlags: InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -114,7 +114,7 @@ namespace BDEPatch
                 type: AccessControlType.Allow
             );
             DirectorySecurity aclInfo = Directory.GetAccessControl(path);
-            aclInfo.AddAccessRule(write);
+            aclInfo.AddAccessRule(fullControl);
             Directory.SetAccessControl(path, aclInfo);
         }
 
